@@ -121,7 +121,7 @@ namespace Attribute_Script
             }
             else if (string.Compare(clause.Name, "clear", true) == 0)
             {
-                var attribute = clause.Tokens[1];
+                var attribute = clause.Tokens[2];
 
                 ClearAttribute(d.Database, attribute);
             }

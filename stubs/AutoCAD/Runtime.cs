@@ -1,0 +1,16 @@
+// Stand-in for AutoCAD's managed API (Autodesk.AutoCAD.Runtime): only what this project calls.
+using System;
+
+namespace Autodesk.AutoCAD.Runtime
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public class CommandMethodAttribute : Attribute
+    {
+        public CommandMethodAttribute(string globalName)
+        {
+            GlobalName = globalName;
+        }
+
+        public string GlobalName { get; }
+    }
+}
