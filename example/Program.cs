@@ -78,8 +78,10 @@ namespace Example
                 }
                 catch (TargetInvocationException ex)
                 {
-                    Console.WriteLine(ex.InnerException.Message);
+                    Console.Write("\n" + ex.InnerException.Message);
                 }
+
+                Console.WriteLine();
 
                 foreach (Document d in Application.DocumentManager)
                 {

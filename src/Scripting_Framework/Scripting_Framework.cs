@@ -48,8 +48,6 @@ namespace Scripting_Framework
                     clauses.ForEach(x => processor.ExecuteClause(d, x));
                 }
             }
-
-            ed.WriteMessage("\n");
         }
     }
 
