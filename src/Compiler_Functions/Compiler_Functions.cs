@@ -23,7 +23,7 @@ namespace Compiler_Functions
             {
                 Convert.ChangeType(token, type);
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return false;
             }
