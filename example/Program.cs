@@ -22,11 +22,12 @@ namespace Example
             bt.Add(title);
             title.AppendEntity(new AttributeDefinition { Tag = "DWG_NO" });
             title.AppendEntity(new AttributeDefinition { Tag = "REV" });
+            var ms = (BlockTableRecord)bt[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForWrite);
 
             foreach (var (dwgNo, rev) in references)
             {
                 var br = new BlockReference(new Point3d(), title.ObjectId);
-                ((BlockTableRecord)bt[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForWrite)).AppendEntity(br);
+                ms.AppendEntity(br);
                 br.AttributeCollection.AppendAttribute(new AttributeReference { Tag = "DWG_NO", TextString = dwgNo });
                 br.AttributeCollection.AppendAttribute(new AttributeReference { Tag = "REV", TextString = rev });
             }
