@@ -127,17 +127,13 @@ namespace Attribute_Script
             }
             else if(string.Compare(clause.Name, "keep", true) == 0)
             {
-                // The local names are crossed here: Tokens[1] is the left/right word and Tokens[4]
-                // is the attribute pattern. The call below passes them in the opposite order to
-                // KeepAttribute's parameters, so the pattern still reaches "attribute" and the
-                // direction reaches "direction". Swapping either side alone would break it.
-                var attribute = clause.Tokens[1];
+                var direction = clause.Tokens[1];
                 // The clause rule only accepts an int in this position, so Parse sees compiled
                 // integer text.
                 var digits = int.Parse(clause.Tokens[2]);
-                var direction = clause.Tokens[4];
+                var attribute = clause.Tokens[4];
 
-                KeepAttribute(d.Database, direction, digits, attribute);
+                KeepAttribute(d.Database, attribute, digits, direction);
             }
             else if (string.Compare(clause.Name, "add", true) == 0)
             {
