@@ -187,9 +187,7 @@ namespace Attribute_Script
                             // For example, "ABC123" with digits 3 becomes "123".
                             results = Attribute_Handler.SetAttribute(id, regex, x =>
                             {
-                                var totalDigits = x.Count();
-
-                                if (totalDigits > digits)
+                                if (x.Count() > digits)
                                 {
                                     return x.Substring(x.Count() - digits, digits);
                                 }
@@ -206,7 +204,7 @@ namespace Attribute_Script
                     }
                     catch (System.Exception ex)
                     {
-                        Block_Functions.Block_Handler.TryGetBlockRefHandle(id, out string handle);
+                        Block_Handler.TryGetBlockRefHandle(id, out string handle);
 
                         AddMessage(ex.Message + string.Format(" , handle : {0}", handle));
                     }
@@ -263,9 +261,7 @@ namespace Attribute_Script
 
                     foreach (var id in msbtr)
                     {
-                        var attVal = string.Empty;
-
-                        var found = Attribute_Handler.TryGetAttribute(id, attribute, out attVal);
+                        var found = Attribute_Handler.TryGetAttribute(id, attribute, out var attVal);
 
                         if (!found)
                         {
@@ -314,7 +310,7 @@ namespace Attribute_Script
 
                     // This walks every block table record, including the layout spaces, not just
                     // named block definitions.
-                    foreach (var blockId in bt as SymbolTable)
+                    foreach (var blockId in bt)
                     {
                         // New attribute definitions get the default value "0".
                         Attribute_Handler.AddAttributeFromBlockDefinition(db, blockId, attribute, "0");
@@ -339,7 +335,7 @@ namespace Attribute_Script
                 {
                     var bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
 
-                    foreach (var blockId in bt as SymbolTable)
+                    foreach (var blockId in bt)
                     {
                         Attribute_Handler.DeleteAttributeFromBlockDefinition(db, blockId, attribute);
                     }
